@@ -161,7 +161,7 @@ namespace PicBootloaderUploader
                     // The whole buffer is rescanned every 50 ms, so the cost grows with the
                     // received text.
                     var text = _rxBuffer.ToString();
-                    if (text.Contains(BOOT_PROMPT, StringComparison.Ordinal))
+                    if (text.IndexOf(BOOT_PROMPT, StringComparison.Ordinal) >= 0)
                     {
                         SetStatus("Bootloader Ready", true);
                         break;
@@ -233,7 +233,7 @@ namespace PicBootloaderUploader
                 var progress = new Progress<int>(pct =>
                 {
                     // Niente Invoke necessario qui: Progress<T> cattura il SynchronizationContext di UI
-                    prgUpload.Value = Math.Clamp(pct, prgUpload.Minimum, prgUpload.Maximum);
+                    prgUpload.Value = Math.Min(Math.Max(pct, prgUpload.Minimum), prgUpload.Maximum);
                 });
 
                 // Esegui l’upload del file .hex
