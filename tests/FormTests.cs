@@ -85,7 +85,7 @@ public class FormTests : IDisposable
     string Log => Control<TextBox>("txtLog").Text;
     string Status => Control<TextBox>("txtStatus").Text;
 
-    public static void Until(Func<bool> done, string what)
+    internal static void Until(Func<bool> done, string what)
     {
         var deadline = DateTime.Now.AddSeconds(15);
         while (!done())
@@ -116,6 +116,7 @@ public class FormTests : IDisposable
             title = dialog.Text;
             answer(dialog);
         };
+        cleanup.Add(timer.Dispose);
         timer.Start();
         Control<Button>(button).PerformClick();
         Until(() => title != null, "a dialog from " + button);
