@@ -36,8 +36,9 @@ namespace PicBootloaderUploader
         const string BOOT_PROMPT = "BOOTLOADER READY";
         private string _selectedHexPath = string.Empty;
         /// <summary>
-        /// Filled on the DataReceived thread and read by the watcher. It is cleared only when a
-        /// port opens, so text from an earlier port cannot trigger the prompt.
+        /// Filled on the DataReceived thread, read by the watcher and cleared on the UI thread, each
+        /// under a lock on it. It is cleared only when a port opens, so text from an earlier port
+        /// cannot trigger the prompt.
         /// </summary>
         private readonly StringBuilder _rxBuffer = new StringBuilder();
 
@@ -59,9 +60,9 @@ namespace PicBootloaderUploader
         void Log(string msg)
         {
             if (txtLog == null) return;
-            // DataReceived runs off the UI thread, so the append is marshalled. Invoke blocks the
-            // caller until the UI thread handles it.
-            if (txtLog.InvokeRequired) { txtLog.Invoke(new Action(() => Log(msg))); return; }
+            // DataReceived runs off the UI thread, so the append is marshalled. BeginInvoke does not
+            // wait for the UI thread, which may be closing the port and waiting for this handler.
+            if (txtLog.InvokeRequired) { txtLog.BeginInvoke(new Action(() => Log(msg))); return; }
             txtLog.AppendText($"[{DateTime.Now:HH:mm:ss}] {msg}\r\n");
         }
 
@@ -102,11 +103,11 @@ namespace PicBootloaderUploader
                     WriteTimeout = 2000,
                     NewLine = "\r\n"
                 };
-                // Subscribe before Open so no early data is lost.
+                // Clear and subscribe before Open so no early data is lost.
+                lock (_rxBuffer) _rxBuffer.Clear();
                 _port.DataReceived += Port_DataReceived;
                 _port.Open();
 
-                _rxBuffer.Clear();
                 _rxCts = new CancellationTokenSource();
                 // The watcher ends once the prompt is seen, or when ClosePort cancels its token.
                 _ = Task.Run(() => WatchBootPromptAsync(_rxCts.Token)); // avvia watcher prompt
@@ -141,7 +142,7 @@ namespace PicBootloaderUploader
                     .Replace(XOFF.ToString(), string.Empty);
 
                 // The unfiltered chunk is kept, so a prompt split across chunks is still matched.
-                _rxBuffer.Append(chunk); // il watcher cercherà il prompt qui dentro
+                lock (_rxBuffer) _rxBuffer.Append(chunk); // il watcher cercherà il prompt qui dentro
 
                 if (filtered.Length > 0)
                     Log("RX: " + MakePrintable(filtered));
@@ -160,7 +161,8 @@ namespace PicBootloaderUploader
                 {
                     // The whole buffer is rescanned every 50 ms, so the cost grows with the
                     // received text.
-                    var text = _rxBuffer.ToString();
+                    string text;
+                    lock (_rxBuffer) text = _rxBuffer.ToString();
                     if (text.IndexOf(BOOT_PROMPT, StringComparison.Ordinal) >= 0)
                     {
                         SetStatus("Bootloader Ready", true);
@@ -219,8 +221,9 @@ namespace PicBootloaderUploader
                 return;
             }
             ActiveControl = prgUpload;//remove focus from write button 
-            // Blocks a second concurrent upload on the same port.
-            btnWrite.Enabled = false;
+            // Blocks a second concurrent upload on the same port, and a refresh or port change that
+            // would close the port under it.
+            btnWrite.Enabled = btnRefreshPorts.Enabled = cmbPorts.Enabled = false;
             try
             {
                 SetStatus("Uploading...", false);
@@ -257,7 +260,7 @@ namespace PicBootloaderUploader
             }
             finally
             {
-                btnWrite.Enabled = true;
+                btnWrite.Enabled = btnRefreshPorts.Enabled = cmbPorts.Enabled = true;
                 prgUpload.Visible = false;
                 prgUpload.Value = 0;
                 btnWrite.Focus();//go back to main use mfrom this butotn

@@ -212,7 +212,12 @@ public class FormTests : IDisposable
         WaitReady();
         ChooseFile(path);
         Control<Button>("btnWrite").PerformClick();
+        // Neither a refresh nor another port may close the port under the upload.
+        var refresh = Control<Button>("btnRefreshPorts");
+        var ports = Control<ComboBox>("cmbPorts");
+        Assert.False(refresh.Enabled || ports.Enabled);
         Until(() => Status == "Upload done", "Upload done");
+        Assert.True(refresh.Enabled && ports.Enabled);
         Until(() => device.Received.Length >= records.Length, "the device to take every record");
         Assert.Equal(records.Select(r => "record " + r), device.Received);
         Assert.Contains("Sent 16/18 lines...", Log);
